@@ -25,7 +25,7 @@ namespace HidLibrary
         private readonly HidSharp.HidDevice device;
         private HidSharp.HidStream stream;
 
-        public HidDevice(HidSharp.HidDevice device)
+        internal HidDevice(HidSharp.HidDevice device)
         {
             this.device = device;
         }
