@@ -55,7 +55,7 @@ namespace HIDFirmwareUpgrade
 
             IUsbDevice wholeUsbDevice = MyUsbDevice as IUsbDevice;   //进行转换当前的myUsbDevice转换为USB设备类型
 
-            if (usbRegistry == null)
+            if (usbRegistry == null || wholeUsbDevice == null)
             {
                 return false;
             }
@@ -190,6 +190,7 @@ namespace HIDFirmwareUpgrade
         private void StartMonitoringUsbDevices()
         {
             WqlEventQuery query = new WqlEventQuery("SELECT * FROM Win32_DeviceChangeEvent WHERE EventType = 2 OR EventType = 3");
+            watcher.EventArrived -= new EventArrivedEventHandler(DeviceChangeEventArrived);
             watcher.EventArrived += new EventArrivedEventHandler(DeviceChangeEventArrived);
             watcher.Query = query;
             watcher.Start();
@@ -231,6 +232,7 @@ namespace HIDFirmwareUpgrade
                 else
                 {
                     tb_ResultShow.Text += "USB未连接";
+                    return;
                 }
             }
             else
@@ -606,7 +608,7 @@ namespace HIDFirmwareUpgrade
                                 t = false;
                                 break;
                             }
-                            if (sw.ElapsedMilliseconds < 2000)
+                            if (sw.ElapsedMilliseconds > 2000)
                             {
                                 _selectedDevice.Write(sendBuf11);
                                 return;
@@ -666,7 +668,7 @@ namespace HIDFirmwareUpgrade
                             {
                                 return;
                             }
-                            if (sw.ElapsedMilliseconds < 2000)
+                            if (sw.ElapsedMilliseconds > 2000)
                             {
                                 _selectedDevice.Write(sendBuf12);
 
@@ -687,11 +689,11 @@ namespace HIDFirmwareUpgrade
 
             }
             // CMD:0X83 结束升级
-            byte[] CMD_ISP_END = new byte[64];
+            byte[] CMD_ISP_END = new byte[65];
             CMD_ISP_END[1] = CMD_IAP_END;
             CMD_ISP_END[2] = 0x2;
 
-            CMD_ISP_END[2] = i_deivecenum;
+            CMD_ISP_END[3] = i_deivecenum;
             _selectedDevice.Write(CMD_ISP_END);
             _selectedDevice.CloseDevice();
 
@@ -774,7 +776,11 @@ namespace HIDFirmwareUpgrade
                 Array.Copy(sendBuf0, 0, sendBuf11, sendBuf.Length, sendBuf0.Length);
 
                 int count;
-                writer.Write(sendBuf11, 2000, out count);
+                if (writer.Write(sendBuf11, 2000, out count) != ErrorCode.Ok)
+                {
+                    this.Dispatcher.Invoke(new Func<string>(() => tb_ResultShow.Text += "Error sending data to device: " + UsbDevice.LastErrorString));
+                    return;
+                }
 
                 //文件有需要升级的数据
                 this.Dispatcher.Invoke(new Func<int>(() => progressbar = i));
@@ -798,13 +804,11 @@ namespace HIDFirmwareUpgrade
                 Array.Copy(sendBuf0, 0, sendBuf12, sendBuf.Length, sendBuf0.Length);
 
                 int count;
-                writer.Write(sendBuf12, 2000, out count);
-
-                byte[] CMD_ISP_END = new byte[64];
-                CMD_ISP_END[0] = CMD_IAP_END;  //结束升级指令
-                CMD_ISP_END[1] = 0x00;
-
-                writer.Write(CMD_ISP_END, 2000, out count);//不携带数据，直接写入
+                if (writer.Write(sendBuf12, 2000, out count) != ErrorCode.Ok)
+                {
+                    this.Dispatcher.Invoke(new Func<string>(() => tb_ResultShow.Text += "Error sending data to device: " + UsbDevice.LastErrorString));
+                    return;
+                }
 
                 this.Dispatcher.Invoke(new Func<int>(() => progressbar = i));
 
@@ -812,6 +816,12 @@ namespace HIDFirmwareUpgrade
                 this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = (double)progress));
 
             }
+
+            byte[] CMD_ISP_END = new byte[64];
+            CMD_ISP_END[0] = CMD_IAP_END;  //结束升级指令
+            CMD_ISP_END[1] = 0x00;
+
+            writer.Write(CMD_ISP_END, 2000, out _);//不携带数据，直接写入
 
             writer.Dispose();
             reader.Dispose();
