@@ -422,38 +422,38 @@ namespace HIDFirmwareUpgrade
 
             this.Dispatcher.Invoke(new Func<bool>(() => StartDn.IsEnabled = false));
             
-            byte i_deivecenum = 0;
+            byte i_devicenum = 0;
             byte[] sendBuf1; 
             byte[] data;
 
             if (mcu_device_id == "RXU")
             {
-                i_deivecenum = 0X00;
+                i_devicenum = 0X00;
                 foreach (var device in HidLibrary.HidDevices.Enumerate(0x1A86, 0xFE01, 0x0100).ToList())
                 {
                     if (device.DevicePath.Contains("vid_1a86&pid_fe01"))
                     {
                         HID_Dir0 = device.DevicePath;
                         _selectedDevice = device;
-                        i_deivecenum = 1;
+                        i_devicenum = 1;
                     }
                 }
-                if (i_deivecenum == 0)
+                if (i_devicenum == 0)
                 { return; }
             }
             else if (mcu_device_id == "TXM")
             {
-                i_deivecenum = 0x00;
+                i_devicenum = 0x00;
                 foreach (var device in HidLibrary.HidDevices.Enumerate(0x1A86, 0xFE02, 0x0100).ToList())
                 {
                     if (device.DevicePath.Contains("vid_1a86&pid_fe02&mi_02"))
                     {
                         HID_Dir0 = device.DevicePath;
                         _selectedDevice = device;
-                        i_deivecenum = 0x2;
+                        i_devicenum = 0x2;
                     }
                 }
-                if (i_deivecenum == 0)
+                if (i_devicenum == 0)
                 {
                     foreach (var device in HidLibrary.HidDevices.Enumerate(0x1A86, 0xFE00, 0x0100).ToList())
                     {
@@ -461,34 +461,34 @@ namespace HIDFirmwareUpgrade
                         {
                             HID_Dir0 = device.DevicePath;
                             _selectedDevice = device;
-                            i_deivecenum = 0x01;
+                            i_devicenum = 0x01;
                         }
                     }
                 }
-                if (i_deivecenum == 0)
+                if (i_devicenum == 0)
                 { return; }
             }
             else if (mcu_device_id == "TXL")
             {
-                i_deivecenum = 0x03;
+                i_devicenum = 0x03;
             }
             else if (mcu_device_id == "TXR")
             {
-                i_deivecenum = 0x04;
+                i_devicenum = 0x04;
             }
             else if (mcu_device_id == "RXM")
             {
-                i_deivecenum = 0X00;
+                i_devicenum = 0X00;
                 foreach (var device in HidLibrary.HidDevices.Enumerate(0x1A86, 0xFE03, 0x0100).ToList())
                 {
                     if (device.DevicePath.Contains("vid_1a86&pid_fe03"))
                     {
                         HID_Dir0 = device.DevicePath;
                         _selectedDevice = device;
-                        i_deivecenum = 0x05;
+                        i_devicenum = 0x05;
                     }
                 }
-                if (i_deivecenum == 0)
+                if (i_devicenum == 0)
                 { return; }
             }
             else 
@@ -504,7 +504,7 @@ namespace HIDFirmwareUpgrade
             sendBuf1[2] = 6; 
             sendBuf1[3] = 1;
             sendBuf1[4] = 0x01;
-            sendBuf1[5] = i_deivecenum;
+            sendBuf1[5] = i_devicenum;
             this._selectedDevice.Write(sendBuf1);
             System.Threading.Thread.Sleep(2);
 
@@ -537,7 +537,7 @@ namespace HIDFirmwareUpgrade
             usbwriteBuf1 = new byte[65];
             usbwriteBuf1[1] = CMD_IAP_ERASE;
             usbwriteBuf1[2] = 3;
-            usbwriteBuf1[3] = i_deivecenum;
+            usbwriteBuf1[3] = i_devicenum;
 
             this._selectedDevice.Write(usbwriteBuf1);
             System.Threading.Thread.Sleep(2);
@@ -693,7 +693,7 @@ namespace HIDFirmwareUpgrade
             CMD_ISP_END[1] = CMD_IAP_END;
             CMD_ISP_END[2] = 0x2;
 
-            CMD_ISP_END[3] = i_deivecenum;
+            CMD_ISP_END[3] = i_devicenum;
             _selectedDevice.Write(CMD_ISP_END);
             _selectedDevice.CloseDevice();
 
@@ -883,7 +883,7 @@ namespace HIDFirmwareUpgrade
             IDC_ChipType.Text = "";
         }
 
-        private static ushort StrToToHexByte(string hexString)
+        private static ushort HexStrToUShort(string hexString)
         {
             hexString = hexString.Replace(" ", "");
             if ((hexString.Length % 2) != 0)
@@ -1494,7 +1494,7 @@ namespace HIDFirmwareUpgrade
                 vidpidinfo = "vid_" + vid + "&" + "pid_" + pid;
             }
 
-            foreach (var device in HidLibrary.HidDevices.Enumerate(StrToToHexByte(vid), StrToToHexByte(pid), 0x0100).ToList())
+            foreach (var device in HidLibrary.HidDevices.Enumerate(HexStrToUShort(vid), HexStrToUShort(pid), 0x0100).ToList())
             {
                 if (device.DevicePath.Contains(vidpidinfo))
                 {
