@@ -46,7 +46,7 @@ namespace HIDFirmwareUpgrade
         private IniFile iniFile;
 
         //USB设备检测
-        private bool FindAndOpenUSB(int PID, int VID)
+        private bool FindAndOpenUSB(int VID, int PID)
         {
             UsbRegDeviceList AllDevices = UsbDevice.AllLibUsbDevices;
 
@@ -112,7 +112,7 @@ namespace HIDFirmwareUpgrade
         }
 
         // 固件配置文件绝对路径
-        private string APPpath = AppDomain.CurrentDomain.BaseDirectory + @"\" + "FWConfig.ini";
+        private string FWConfigPath = AppDomain.CurrentDomain.BaseDirectory + @"\" + "FWConfig.ini";
         private string FW_section = "V208";
         private string FW_info_key = "FW";
         private string binname = "";
@@ -159,7 +159,7 @@ namespace HIDFirmwareUpgrade
             //开始监控USB设备
             StartMonitoringUsbDevices();
             LoadHidDevice();
-            if (File.Exists(APPpath))
+            if (File.Exists(FWConfigPath))
             {
                 timer.Stop();
                 string txtFinish = @"C:\TEST\log\XBOX.log";
@@ -167,7 +167,7 @@ namespace HIDFirmwareUpgrade
                 {
                     File.Delete(txtFinish);
                 }
-                iniFile = new IniFile(APPpath);
+                iniFile = new IniFile(FWConfigPath);
                 binname = iniFile.ReadValue(FW_section, FW_info_key);
                 this.Dispatcher.Invoke(new Func<string>(() => tx_hid_device0_CodeFile.Text = binname));  //委托
               
@@ -529,29 +529,29 @@ namespace HIDFirmwareUpgrade
                 {
                 }
             }
-            byte[] usbwriteBuf1;
             byte[] usbwriteBuf;
+            byte[] usbreadBuf;
 
-            usbwriteBuf = new byte[64];
+            usbreadBuf = new byte[64];
             //报文需要增加报文头0
-            usbwriteBuf1 = new byte[65];
-            usbwriteBuf1[1] = CMD_IAP_ERASE;
-            usbwriteBuf1[2] = 3;
-            usbwriteBuf1[3] = i_devicenum;
+            usbwriteBuf = new byte[65];
+            usbwriteBuf[1] = CMD_IAP_ERASE;
+            usbwriteBuf[2] = 3;
+            usbwriteBuf[3] = i_devicenum;
 
-            this._selectedDevice.Write(usbwriteBuf1);
+            this._selectedDevice.Write(usbwriteBuf);
             System.Threading.Thread.Sleep(2);
 
             if (this.Dispatcher.Invoke(new Func<bool>(() => cb_read.IsChecked == true)))
             {
-                usbwriteBuf = new byte[64];   //用于接收芯片返回的数据
+                usbreadBuf = new byte[64];   //用于接收芯片返回的数据
                 try
                 {
                     for (bool t = true; t; t = false)
                     {
                         System.Threading.Thread.Sleep(1);
-                        usbwriteBuf = _selectedDevice.Read(1000).Data;
-                        if (usbwriteBuf[2] == 1)
+                        usbreadBuf = _selectedDevice.Read(1000).Data;
+                        if (usbreadBuf[2] == 1)
                         {
                             t = true;
                         }
