@@ -417,7 +417,7 @@ namespace HIDFirmwareUpgrade
         /// <summary>
         /// ///////////// OTA升级函数，每个器件单独处理
         /// </summary>
-        public void UpgradeFirmware11()
+        public void UpgradeFirmwareCH32()
         {
 
             this.Dispatcher.Invoke(new Func<bool>(() => StartDn.IsEnabled = false));
@@ -721,7 +721,7 @@ namespace HIDFirmwareUpgrade
             }
         }
 
-        public void UpgradeFirmware10()
+        public void UpgradeFirmwareGD32()
         {
             byte[] DownloadBuf;
             UsbEndpointWriter writer0;     //声明写端口
@@ -1353,11 +1353,11 @@ namespace HIDFirmwareUpgrade
             this.UpgradeStatusText.Visibility = Visibility.Visible;
             if (mcu_device == "GD32-0")
             {
-                Task.Run(() => UpgradeFirmware10());
+                Task.Run(() => UpgradeFirmwareGD32());
             }
             if (mcu_device == "CH32-0")
             {
-                Task.Run(() => UpgradeFirmware11());
+                Task.Run(() => UpgradeFirmwareCH32());
 
             }
         }
