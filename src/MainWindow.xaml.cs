@@ -106,7 +106,7 @@ namespace HIDFirmwareUpgrade
             {
                 StringBuilder sb = new StringBuilder(255);
 
-                int i = GetPrivateProfileString(section, key, "", sb, 255, path); //(节点名，键名，默认值，缓冲区，缓冲区长度，绝对路径)
+                GetPrivateProfileString(section, key, "", sb, 255, path); //(节点名，键名，默认值，缓冲区，缓冲区长度，绝对路径)
                 return sb.ToString();
             }
         }
@@ -564,18 +564,15 @@ namespace HIDFirmwareUpgrade
 
             binData = System.IO.File.ReadAllBytes(firmwareFilePath);
 
-            int pakTotal = binData.Length;//文件数据长度
             int iCnt = binData.Length / (60);//数据包总数，每帧60
             int iResidue = binData.Length % (60);  //固件升级的余（如果大于0，多一帧传送。）
 
             //从第0字节发数据
             int i = 0;
-            int addr = 0;
             byte[] sendBuf = new byte[5];
             byte[] sendBuf0 = new byte[60];
             for (i = 0; i < iCnt; i++)
             {
-                addr = 60 * i;
                 Array.Copy(binData, (60 * i), sendBuf0, 0, (60));
                 //报文需要增加报文头0
                 sendBuf[1] = CMD_IAP_PROM;      //烧录
@@ -623,8 +620,8 @@ namespace HIDFirmwareUpgrade
                 //文件有需要升级的数据
                 this.Dispatcher.Invoke(new Func<int>(() => progressbar = i));
 
-                double progress = (double)progressbar / (double)iCnt * 100;
-                this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = (double)progress));
+                double progress = (double)progressbar / iCnt * 100;
+                this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = progress));
 
             }
             if (iResidue > 0)
@@ -684,8 +681,8 @@ namespace HIDFirmwareUpgrade
 
                 this.Dispatcher.Invoke(new Func<int>(() => progressbar = i));
 
-                double progress = (double)progressbar / (double)iCnt * 100;
-                this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = (double)progress));
+                double progress = (double)progressbar / iCnt * 100;
+                this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = progress));
 
             }
             // CMD:0X83 结束升级
@@ -753,18 +750,15 @@ namespace HIDFirmwareUpgrade
 
             binData = System.IO.File.ReadAllBytes(firmwareFilePath);
 
-            int iSize = binData.Length;//文件数据长度
             int iCnt = binData.Length / (60);//数据包总数，每帧60
             int iResidue = binData.Length % (60);  //固件升级的余（如果大于0，多一帧传送。）
 
             //从第0字节发数据
             int i = 0;
-            int addr = 0;
             byte[] sendBuf = new byte[4];
             byte[] sendBuf0 = new byte[60];
             for (i = 0; i < iCnt; i++)
             {
-                addr = 60 * i;
                 Array.Copy(binData, (60 * i), sendBuf0, 0, (60));
                 sendBuf[0] = CMD_IAP_PROM;      //烧录
                 sendBuf[1] = (byte)(sendBuf0.Length);//60
@@ -785,8 +779,8 @@ namespace HIDFirmwareUpgrade
                 //文件有需要升级的数据
                 this.Dispatcher.Invoke(new Func<int>(() => progressbar = i));
 
-                double progress = (double)progressbar / (double)iCnt * 100;
-                this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = (double)progress));
+                double progress = (double)progressbar / iCnt * 100;
+                this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = progress));
 
             }
             if (iResidue > 0)
@@ -812,8 +806,8 @@ namespace HIDFirmwareUpgrade
 
                 this.Dispatcher.Invoke(new Func<int>(() => progressbar = i));
 
-                double progress = (double)progressbar / (double)iCnt * 100;
-                this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = (double)progress));
+                double progress = (double)progressbar / iCnt * 100;
+                this.Dispatcher.Invoke(new Func<double>(() => UpgradeProgressBar.Value = progress));
 
             }
 
