@@ -1430,7 +1430,7 @@ namespace HIDFirmwareUpgrade
                         _selectedDevice.OpenDevice();
                         byte[] sendBuf1 = new byte[65];
                         sendBuf1[0] = 0X00;
-                        sendBuf1[1] = 0X83;
+                        sendBuf1[1] = CMD_IAP_END;
                         sendBuf1[2] = 0X02;
                         _selectedDevice.Write(sendBuf1);
                         Thread.Sleep(20);
@@ -1451,7 +1451,7 @@ namespace HIDFirmwareUpgrade
                         _selectedDevice.OpenDevice();
                         byte[] sendBuf1 = new byte[65];
                         sendBuf1[0] = 0X00;
-                        sendBuf1[1] = 0X83;
+                        sendBuf1[1] = CMD_IAP_END;
                         sendBuf1[2] = 0X02;
                         _selectedDevice.Write(sendBuf1);
                         Thread.Sleep(20);
